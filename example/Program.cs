@@ -1,0 +1,3 @@
+using Example;
+
+await new ExampleMain(args).DefaultMain(args);
