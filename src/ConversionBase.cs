@@ -267,7 +267,7 @@ namespace Talrenia.Common.Conversion
                 foreach (var item in query)
                 {
                     exceptionTokenSource.Token.ThrowIfCancellationRequested();
-                    readCollection.Add(item);
+                    readCollection.Add(item, exceptionTokenSource.Token);
                 }
                 readCollection.CompleteAdding();
             }
