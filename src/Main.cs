@@ -210,9 +210,8 @@ namespace Talrenia.Common.Conversion
 			{
 				conversions = conversions.Where(a => (a.Attribute.Phase == Phase && a.Attribute.Order >= Order) || a.Attribute.Phase != Phase).ToList();
 			}
-			// Deletes run in the same ascending order as the converts, unlike DeletePhase and
-			// RunTables, which delete in reverse.
-			foreach (var c in conversions)
+			// Deletes run in reverse phase and order so dependent tables are cleared first.
+			foreach (var c in conversions.OrderByDescending(a => a.Attribute.Phase).ThenByDescending(a => a.Attribute.Order))
 			{
 				Console.WriteLine("Deleting " + c.TableName);
 				using (var instance = GetConversion(c.Type))

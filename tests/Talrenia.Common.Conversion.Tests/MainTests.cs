@@ -18,5 +18,21 @@ namespace Talrenia.Common.Conversion.Tests
                 "Phase 1\n  Parents\n" +
                 "Phase 2\n  Children\n", output);
         }
+
+        [Fact]
+        public async Task PhaseClearsLaterTablesFirstThenRefillsFromThatPhaseOn()
+        {
+            var main = new TestMain();
+            main.Fill();
+
+            var output = await main.Run("/phase:1");
+
+            Assert.Equal(
+                "Deleting Children\nDeleting Parents\n" +
+                "Converting Parents\nParent 3 processed 100% (3 of 3)\n" +
+                "Converting Children\nChild 2 processed 100% (2 of 2)\n", output);
+            Assert.Equal(new[] { 1, 2, 3 }, main.ParentIds());
+            Assert.Equal(new[] { 1, 2 }, main.ChildIds());
+        }
     }
 }
