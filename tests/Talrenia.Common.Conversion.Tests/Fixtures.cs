@@ -89,14 +89,16 @@ namespace Talrenia.Common.Conversion.Tests
         public TestDb Open() => TestDb.Open(Path);
 
         /// <summary>
-        /// Fills both tables with rows that no step converts.
+        /// A new database whose tables hold rows that no step converts.
         /// </summary>
-        public void Fill()
+        public static TestMain Filled()
         {
-            using var db = Open();
+            var main = new TestMain();
+            using var db = main.Open();
             db.Parents.AddRange(new Parent { Id = 1 }, new Parent { Id = 9 });
             db.Children.Add(new Child { Id = 9, ParentId = 9 });
             db.SaveChanges();
+            return main;
         }
 
         public int[] ParentIds() { using var db = Open(); return db.Parents.OrderBy(p => p.Id).Select(p => p.Id).ToArray(); }
