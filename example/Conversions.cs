@@ -5,13 +5,23 @@ using Talrenia.Common.Conversion;
 
 namespace Example
 {
-    public static class Csv
+    /// <summary>
+    /// A step that reads the CSV file that a setting names.
+    /// </summary>
+    public abstract class CsvConversion : ConversionBase
     {
+        private readonly IConfiguration configuration;
+
+        protected CsvConversion(IServiceProvider serviceProvider, IConfiguration configuration) : base(serviceProvider)
+        {
+            this.configuration = configuration;
+        }
+
         /// <summary>
-        /// The fields of each line after the header, from the file that the setting names; a
-        /// relative path is taken from the program's own folder.
+        /// The fields of each line after the header; a relative path is taken from the program's
+        /// own folder.
         /// </summary>
-        public static IEnumerable<string[]> Read(IConfiguration configuration, string key)
+        protected IEnumerable<string[]> ReadCsv(string key)
         {
             var path = Path.Combine(AppContext.BaseDirectory, configuration[key]!);
             return File.ReadLines(path).Skip(1).Select(line => line.Split(','));
@@ -19,35 +29,25 @@ namespace Example
     }
 
     [Conversion(TableName = "Customers", Phase = 1, Order = 1)]
-    public class CustomersConversion : ConversionBase
+    public class CustomersConversion : CsvConversion
     {
-        private readonly IConfiguration configuration;
-
-        public CustomersConversion(IServiceProvider serviceProvider, IConfiguration configuration) : base(serviceProvider)
-        {
-            this.configuration = configuration;
-        }
+        public CustomersConversion(IServiceProvider serviceProvider, IConfiguration configuration) : base(serviceProvider, configuration) { }
 
         public override Task Convert()
         {
-            return BatchInsert(ServiceProvider.GetRequiredService<DbContext>(), Csv.Read(configuration, "Source:Customers"),
+            return BatchInsert(ServiceProvider.GetRequiredService<DbContext>(), ReadCsv("Source:Customers"),
                 f => new Customer { Id = int.Parse(f[0]), Name = f[1].TakeLeft(Customer.NameLength)! });
         }
     }
 
     [Conversion(TableName = "Orders", Phase = 2, Order = 1)]
-    public class OrdersConversion : ConversionBase
+    public class OrdersConversion : CsvConversion
     {
-        private readonly IConfiguration configuration;
-
-        public OrdersConversion(IServiceProvider serviceProvider, IConfiguration configuration) : base(serviceProvider)
-        {
-            this.configuration = configuration;
-        }
+        public OrdersConversion(IServiceProvider serviceProvider, IConfiguration configuration) : base(serviceProvider, configuration) { }
 
         public override Task Convert()
         {
-            return BatchInsert(ServiceProvider.GetRequiredService<DbContext>(), Csv.Read(configuration, "Source:Orders"), f =>
+            return BatchInsert(ServiceProvider.GetRequiredService<DbContext>(), ReadCsv("Source:Orders"), f =>
             {
                 // An order whose date is no date is left out.
                 var date = f[2].ToDateTime();
