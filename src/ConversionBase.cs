@@ -18,6 +18,7 @@ namespace Talrenia.Common.Conversion
     public abstract class ConversionBase : IDisposable
     {
         protected readonly IServiceProvider ServiceProvider;
+        internal IServiceScope? Scope;
 
         public ConversionBase(IServiceProvider serviceProvider)
         {
@@ -447,11 +448,12 @@ namespace Talrenia.Common.Conversion
                     var insertTask = Task.Run(async () => await InsertTask(db, convertCollection, Options, exceptionTokenSource));
         
 
+                    var statisticsTask = Task.CompletedTask;
                     if (Options.BatchInsertThreadedStatistics)
                     {
-                        var statisticsTask = Task.Run(async () =>
+                        statisticsTask = Task.Run(async () =>
                         {
-                            while (readTask.Status == TaskStatus.Running || convertTask.Status == TaskStatus.Running || insertTask.Status == TaskStatus.Running)
+                            while (!readTask.IsCompleted || !convertTask.IsCompleted || !insertTask.IsCompleted)
                             {
                                 await Task.Delay(1000);
                                 string message = $"Collection count: \r\n";
@@ -467,7 +469,7 @@ namespace Talrenia.Common.Conversion
                     convertTask = CancelOnException(convertTask, exceptionTokenSource);
                     insertTask = CancelOnException(insertTask, exceptionTokenSource);
 
-                    try { Task.WaitAll(readTask, convertTask, insertTask); } catch { }
+                    try { Task.WaitAll(readTask, convertTask, insertTask, statisticsTask); } catch { }
 
                     var exceptions = new List<Exception>();
                     if (readTask.IsFaulted && readTask.Exception != null)
@@ -536,6 +538,7 @@ namespace Talrenia.Common.Conversion
         }
         public virtual void Dispose()
         {
+            Scope?.Dispose();
         }
     }
 

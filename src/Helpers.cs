@@ -43,9 +43,8 @@ namespace Talrenia.Common.Conversion
 			var sql = @"DECLARE @sql NVARCHAR(MAX) = N'ALTER INDEX ALL ON ' + QUOTENAME(OBJECT_SCHEMA_NAME(OBJECT_ID(@table))) + N'.' + QUOTENAME(OBJECT_NAME(OBJECT_ID(@table))) + N' REBUILD WITH (FILLFACTOR = 80)'
                         IF @sql IS NULL RAISERROR('Invalid object name', 16, 1) ELSE EXEC (@sql)";
 			Console.WriteLine("Rebuilding Indexes on " + table);
-			// Disposing this connection closes the connection the context itself uses, so the
-			// context has to reopen it for later work.
-			using (var conn = db.Database.GetDbConnection())
+			// The connection is the context's own, so it is left open for the context to dispose.
+			var conn = db.Database.GetDbConnection();
 			{
 				if (conn.State != System.Data.ConnectionState.Open)
 				{
@@ -90,7 +89,7 @@ namespace Talrenia.Common.Conversion
                            CLOSE TableCursor
                            DEALLOCATE TableCursor";
 			Console.WriteLine("Rebuilding Indexes");
-			using (var conn = db.Database.GetDbConnection())
+			var conn = db.Database.GetDbConnection();
 			{
 				if (conn.State != System.Data.ConnectionState.Open)
 				{

@@ -132,15 +132,24 @@ namespace Talrenia.Common.Conversion
 			{
 				actions.Add(RunAllPhases);
 			}
+			else if (phase == phasemax)
+			{
+				actions.Add(async () => await RunPhase(phase));
+			}
 			else if (phase != int.MaxValue)
 			{
-				// Each phase in the range gets its own action, and RunPhase itself includes every
-				// later phase too, so phases past the first in the range run more than once.
+				// A range clears its phases from the last to the first, then converts each in order,
+				// and stops at its end.
+				for (int i = phasemax; i >= phase; i--)
+				{
+					int current = i;
+					actions.Add(async () => { await DeletePhase(current); return true; });
+				}
 				for (int i = phase; i <= phasemax ; i++)
 				{
 					// The loop variable is copied so each lambda keeps its own phase number.
 					int current = i;
-					actions.Add(async () => await RunPhase(current));
+					actions.Add(async () => { await ConvertPhase(current); return true; });
 				}
 			}
 			else if (tables.Count > 0)
@@ -344,13 +353,14 @@ namespace Talrenia.Common.Conversion
 				throw new Exception("ServiceProvider is not set");
 			}
 			// Each conversion gets its own DI scope, so scoped services like the DbContext are not
-			// shared between steps. The scope itself is never disposed here.
+			// shared between steps. Disposing the conversion disposes its scope.
 			var scope = ServiceProvider.CreateScope();
             var convert = ActivatorUtilities.CreateInstance(scope.ServiceProvider, type) as ConversionBase;
 			if (convert == null)
 			{
 				throw new Exception("Could not create instance of " + type.Name);
 			}
+			convert.Scope = scope;
 			// Nothing in the shown code ever unsubscribes this handler.
 			convert.ProgressChanged += ProgressChanged;
 			return convert;

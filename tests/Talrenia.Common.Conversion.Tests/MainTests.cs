@@ -48,6 +48,12 @@ namespace Talrenia.Common.Conversion.Tests
             Assert.Equal("Deleting Children\nDeleting Parents\n" + ConvertParents + ConvertChildren, output);
             Assert.Equal(new[] { 1, 2, 3 }, main.ParentIds());
             Assert.Equal(new[] { 1, 2 }, main.ChildIds());
+
+            // A range runs each of its phases once.
+            Assert.Equal(
+                "Deleting phase 2\nDeleting Children\nDeleting phase 1\nDeleting Parents\n" +
+                "Converting phase 1\n" + ConvertParents + "Converting phase 2\n" + ConvertChildren,
+                await TestMain.Filled().Run("/phase:1-2"));
         }
 
         [Fact]
@@ -79,7 +85,6 @@ namespace Talrenia.Common.Conversion.Tests
             Assert.StartsWith("Running phases 1 to 2\n", await TestMain.Filled().Run("/tables:Parents", "/phase:2", "/all"));
             Assert.Equal("Deleting Children\n" + ConvertChildren, await TestMain.Filled().Run("/tables:Parents", "/phase:2"));
             Assert.Equal("Running tables\nDeleting Children\n" + ConvertChildren, await TestMain.Filled().Run("/tables:Parents", "/tables:Children"));
-            Assert.Equal(2, new TestMain().ParseArgs(new[] { "/phase:1-2" }).Count());
             Assert.StartsWith("Options:\n", await new TestMain().Run("/phase:x"));
         }
 
