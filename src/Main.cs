@@ -36,8 +36,7 @@ namespace Talrenia.Common.Conversion
 			var builder = new ConfigurationBuilder()
 				.AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
 				.AddEnvironmentVariables();
-			IConfigurationRoot root = builder.Build();
-			return root;
+			return builder.Build();
 		}
 
 		public virtual async Task DefaultMain(string[] args)
@@ -361,7 +360,7 @@ namespace Talrenia.Common.Conversion
 				throw new Exception("Could not create instance of " + type.Name);
 			}
 			convert.Scope = scope;
-			// Nothing in the shown code ever unsubscribes this handler.
+			// Nothing ever unsubscribes this handler.
 			convert.ProgressChanged += ProgressChanged;
 			return convert;
 		}
