@@ -150,7 +150,7 @@ namespace Talrenia.Common.Conversion
             this.UpdateProgressLastData.final = final;
             this.UpdateProgressLastData.tableName = tableName;
 
-            if (((processed % this.ProgressIncrement == 0) | final))
+            if (processed % this.ProgressIncrement == 0 || final)
             {
                 UpdateProgress(this.UpdateProgressLastData);
             }
@@ -211,13 +211,13 @@ namespace Talrenia.Common.Conversion
                 }
                 if (insertList.Count >= insertList.Capacity)
                 {
-                    var temp = insertList.Select(i => i.Value).ToList();
+                    var entities = insertList.Select(i => i.Value).ToList();
                     await strategy.ExecuteAsync(async () =>
                     {
                         var transaction = db.Database.BeginTransaction();
                         try
                         {
-                            await db.BulkInsertAsync(temp, Options.BulkAction);
+                            await db.BulkInsertAsync(entities, Options.BulkAction);
                             transaction.Commit();
                         }
                         catch
@@ -235,13 +235,13 @@ namespace Talrenia.Common.Conversion
             }
             if (insertList.Count > 0)
             {
-                var temp = insertList.Select(a => a.Value).ToList();
+                var entities = insertList.Select(a => a.Value).ToList();
                 await strategy.ExecuteAsync(async () =>
                 {
                     var transaction = db.Database.BeginTransaction();
                     try
                     {
-                        await db.BulkInsertAsync(temp, Options.BulkAction);
+                        await db.BulkInsertAsync(entities, Options.BulkAction);
                         transaction.Commit();
                     }
                     catch
@@ -333,13 +333,13 @@ namespace Talrenia.Common.Conversion
                     insertList.Add(item);
                     if (insertList.Count >= insertList.Capacity)
                     {
-                        var temp = insertList.Select(t => t.Value).ToList();
+                        var entities = insertList.Select(t => t.Value).ToList();
                         await strategy.ExecuteAsync(async () =>
                         {
                             var transaction = db.Database.BeginTransaction();
                             try
                             {
-                                await db.BulkInsertAsync(temp, Options.BulkAction);
+                                await db.BulkInsertAsync(entities, Options.BulkAction);
                                 transaction.Commit();
                             }
                             catch
@@ -361,13 +361,13 @@ namespace Talrenia.Common.Conversion
                 }
                 if (insertList.Count > 0)
                 {
-                    var temp = insertList.Select(a => a.Value).ToList();
+                    var entities = insertList.Select(a => a.Value).ToList();
                     await strategy.ExecuteAsync(async () =>
                     {
                         var transaction = db.Database.BeginTransaction();
                         try
                         {
-                            await db.BulkInsertAsync(temp, Options.BulkAction);
+                            await db.BulkInsertAsync(entities, Options.BulkAction);
                             transaction.Commit();
                         }
                         catch
